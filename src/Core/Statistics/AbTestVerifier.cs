@@ -11,8 +11,8 @@ namespace TeamPing.Core.Statistics;
 public sealed class AbTestResult
 {
     public int Pairs { get; init; }
-    public StableMetrics Before { get; init; } = null!;
-    public StableMetrics After { get; init; } = null!;
+    public StableMetrics Before { get; init; }
+    public StableMetrics After { get; init; }
     public StatTestResult MannWhitney { get; init; }
     public StatTestResult Welch { get; init; }
     public StatTestResult Wilcoxon { get; init; }
