@@ -99,7 +99,7 @@ namespace TeamPing.Core
         /// <summary>
         /// Rules are ordered; the first match wins and anything unmatched falls to Mixed. For
         /// example ping 75, jitter 22, no PC issue is neither poor flag but is unstable, so it
-        /// returns AllGood at the second rule before PingUnstable is reached.
+        /// skips AllGood and returns PingUnstable.
         /// </summary>
         private static RecommendationPattern DetectPattern(ScoreInput input, ScoreGrade grade)
         {
@@ -120,7 +120,7 @@ namespace TeamPing.Core
             if (!networkPoor && !pcPoor && grade == ScoreGrade.S)
                 return RecommendationPattern.AllExcellent;
 
-            if (!networkPoor && !pcPoor)
+            if (!networkPoor && !pcPoor && !pingUnstable)
                 return RecommendationPattern.AllGood;
 
             // Network-poor without unstable ping (loss above 1.5% only, ping 80 or less, jitter 20

@@ -47,10 +47,11 @@ public static class RemoteGateEvaluator
         var parts = v.Trim().Split('.');
         foreach (var p in parts)
         {
-            // Each dot part must be a non-negative integer, so "1..2" or "1.a" fails; Version then
-            // rejects more than four parts.
+            // Each dot part must be a non-negative integer, so "1..2" or "1.a" fails.
             if (!int.TryParse(p, out var x) || x < 0) return false;
         }
+        // Normalize keeps only four parts, so more than four is rejected here.
+        if (parts.Length > 4) return false;
         return Version.TryParse(Normalize(v), out _);
     }
 

@@ -84,7 +84,7 @@ public static class StatisticalTests
 
         // Rank-biserial correlation in [-1, 1]; positive when before values tend to rank higher
         // than after values.
-        double r = 1.0 - 2.0 * u1 / ((double)n1 * n2);
+        double r = 2.0 * u1 / ((double)n1 * n2) - 1.0;
         double medWhite = Median(before), medAfter = Median(after);
         // Positive percentage means the after median is lower; a zero or negative before median
         // reports 0.
