@@ -146,7 +146,7 @@ namespace TeamPing.Core.Networking
             }
 
             // 正常性が確認できたらリセット
-            if (reason == RollbackReason.None)
+            if (reason == RollbackReason.None && delayIncrease <= MAX_EFFECTIVE_DELAY_INCREASE_MS)
             {
                 // The caller already holds _lock, and Monitor locks are re-entrant, so this nested
                 // lock does not block.

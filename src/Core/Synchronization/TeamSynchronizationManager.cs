@@ -63,8 +63,9 @@ public sealed class TeamSynchronizationManager : IDisposable
 
         // Wire up event handlers
         _jitterSmoother.PacketReady += OnJitterSmoothedPacketReady;
-        // These private handlers are attached only so that Dispose can detach them; public
-        // listeners subscribe through TickReady, which forwards straight to the aligner.
+        // Smoothed packets are handed on through PacketReady. The tick handler is attached only
+        // so that Dispose can detach it; public listeners subscribe through TickReady, which
+        // forwards straight to the aligner.
         _tickAligner.TickReady += OnTickReady;
 
         // Render timer stays idle until sync mode starts
@@ -164,8 +165,14 @@ public sealed class TeamSynchronizationManager : IDisposable
         }
     }
 
+    /// <summary>
+    /// Smoothed packet delivery event
+    /// </summary>
+    public event Action<byte[], DateTime>? PacketReady;
+
     private void OnJitterSmoothedPacketReady(byte[] data, DateTime receivedAt)
     {
+        PacketReady?.Invoke(data, receivedAt);
     }
 
     /// <summary>

@@ -108,6 +108,7 @@ public sealed class TeamTickAligner : IDisposable
                 return;
 
             _isActive = false;
+            _currentTick = 0;
             _tickTimer?.Dispose();
             _tickTimer = null;
             _schedules.Clear();

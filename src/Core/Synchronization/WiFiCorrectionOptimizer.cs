@@ -99,9 +99,8 @@ public sealed class WiFiCorrectionOptimizer : IDisposable
         {
             _isWiFiMode = true;
             _currentCorrectionMs = Math.Clamp(initialCorrectionMs, TARGET_CORRECTION_MS_MIN, TARGET_CORRECTION_MS_MAX);
-            // The target delay is set from the current queued packet count, so for example 3
-            // packets gives 6 ms, which SetTargetDelay raises to its 10 ms floor.
-            _jitterSmoother.SetTargetDelay(_jitterSmoother.BufferSize * 2);
+            // The target delay is the 50 ms base plus the correction, as in AdjustCorrection.
+            _jitterSmoother.SetTargetDelay(50 + (int)_currentCorrectionMs);
         }
     }
 
