@@ -1,6 +1,7 @@
 // Stand-in for the hidden string table that the library's code reads through dd.ec.X() calls.
 // It is not the real table: each member returns its own name as a distinct placeholder, so every
 // lookup stays distinct and the calling code runs unchanged. Nothing here decodes anything.
+#pragma warning disable CS8981 // the table's names are lower case, as its callers write them
 namespace dd
 {
     /// <summary>Placeholder string table: every member answers its own name.</summary>
