@@ -123,9 +123,7 @@ namespace TeamPing.Core
             if (!networkPoor && !pcPoor && !pingUnstable)
                 return RecommendationPattern.AllGood;
 
-            // Network-poor without unstable ping (loss above 1.5% only, ping 80 or less, jitter 20
-            // or less) skips this and ends as Mixed.
-            if (networkPoor && !pcPoor && pingUnstable)
+            if (networkPoor && !pcPoor)
                 return RecommendationPattern.NetPoor;
 
             if (pcPoor && !networkPoor)

@@ -160,4 +160,16 @@ public class PacketTests
         Assert.Equal(1000, all.Count);
         Assert.Equal(5, all.Min(m => m.OwEstimate));
     }
+
+    [Fact]
+    public void Telemetry_ClearedUsersFreeTheirPlaces()
+    {
+        using var t = new PacketTelemetry();
+        for (var i = 0; i < 256; i++) t.RecordPacketMetrics("u" + i, DateTime.UtcNow, DateTime.UtcNow, i, 0);
+        for (var i = 1; i < 256; i++) t.ClearMetrics("u" + i);
+        t.RecordPacketMetrics("A", DateTime.UtcNow, DateTime.UtcNow, 1, 0);
+        t.RecordPacketMetrics("B", DateTime.UtcNow, DateTime.UtcNow, 2, 0);
+        Assert.Single(t.GetRecentMetrics("A"));
+        Assert.Single(t.GetRecentMetrics("u0"));
+    }
 }

@@ -54,7 +54,8 @@ public class ScoringTests
     [InlineData(20, 3, 0, 240, 20, 30, RecommendationPattern.AllExcellent)]
     [InlineData(20, 3, 0, 50, 20, 30, RecommendationPattern.PcPoor)]
     [InlineData(100, 10, 0, 240, 20, 30, RecommendationPattern.NetPoor)]
-    [InlineData(20, 3, 2, 240, 20, 30, RecommendationPattern.Mixed)]
+    [InlineData(20, 3, 3, 240, 30, 40, RecommendationPattern.NetPoor)]
+    [InlineData(20, 26, 0, 240, 86, 40, RecommendationPattern.Mixed)]
     public void Calculate_DetectsPattern(int ping, int jitter, double loss, int fps, int cpu, int mem, RecommendationPattern pattern)
     {
         Assert.Equal(pattern, Score(ping, jitter, loss, fps, cpu, mem).Pattern);

@@ -222,8 +222,8 @@ public class SynchronizationTests
     {
         var j = new JitterBuffer();
         Assert.Equal(0, j.GetOptimalDelayMs());
-        j.UpdateStats(0, 100);
-        j.UpdateStats(20, 152);
+        j.UpdateStats(100, 100);
+        j.UpdateStats(120, 152);
         Assert.Equal(2, j.CurrentJitter, 6);
         Assert.Equal(3, j.GetOptimalDelayMs(gameMode: true));
         Assert.Equal(4, j.GetOptimalDelayMs(gameMode: false));

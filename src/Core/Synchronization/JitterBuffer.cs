@@ -24,9 +24,7 @@ public class JitterBuffer
         // and any constant clock offset cancels out in the difference.
         var transit = arrivalTime - rtpTimestamp;
 
-        // A previous transit of 0 means no sample yet, so a real transit of exactly 0 also skips
-        // the update for the next packet.
-        if (_prevTransit != 0)
+        if (_isActive)
         {
             // With J = 0 and |D| = 32, the first update gives J = 2, so jitter rises gradually at
             // a gain of 1/16.

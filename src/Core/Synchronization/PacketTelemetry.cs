@@ -11,8 +11,7 @@ namespace TeamPing.Core.Synchronization
     public sealed class PacketTelemetry : IDisposable
     {
         /// <summary>
-        /// Keyed by user id; every id in this map also has an entry in _lastActivity unless
-        /// ClearMetrics removed it, which keeps the empty list but drops it from eviction.
+        /// Keyed by user id; every id in this map also has an entry in _lastActivity.
         /// </summary>
         private readonly Dictionary<string, List<PacketMetrics>> _metricsHistory = new();
         private readonly Dictionary<string, DateTime> _lastActivity = new();
@@ -152,11 +151,7 @@ namespace TeamPing.Core.Synchronization
         {
             lock (_lock)
             {
-                // Keeps the user's list in place, so the user still counts toward MAX_USERS until
-                // ClearAll or Dispose.
-                if (_metricsHistory.ContainsKey(userId))
-                    _metricsHistory[userId].Clear();
-
+                _metricsHistory.Remove(userId);
                 _lastActivity.Remove(userId);
             }
         }
