@@ -96,7 +96,9 @@ public sealed class LocalizationTests : IDisposable
     public void CountryCode_MapThenDirectThenEnglish()
     {
         Assert.Equal("pt", CountryCodeHelper.GetLanguageCodeFromCountryCode("BR"));
-        Assert.Equal("ta", CountryCodeHelper.GetLanguageCodeFromCountryCode("in"));
+        Assert.Equal("hi", CountryCodeHelper.GetLanguageCodeFromCountryCode("in"));
+        Assert.Equal("en", CountryCodeHelper.GetLanguageCodeFromCountryCode("gb"));
+        Assert.Equal("id", CountryCodeHelper.GetLanguageCodeFromCountryCode("id"));
         Assert.Equal("ja", CountryCodeHelper.GetLanguageCodeFromCountryCode("JA"));
         Assert.Equal("en", CountryCodeHelper.GetLanguageCodeFromCountryCode("np"));
         Assert.Equal("en", CountryCodeHelper.GetLanguageCodeFromCountryCode(null!));

@@ -49,12 +49,13 @@ public class PacketTests
         nack.CachePacket("u1", 5, A);
         nack.CachePacket("u2", 5, B);
         nack.HandleNackRequest("u2", new List<ushort> { 5 });
-        nack.HandleNackRequest("u1", new List<ushort> { 5 });
         Assert.Equal(0, sent);
+        nack.HandleNackRequest("u1", new List<ushort> { 5 });
+        Assert.Equal(1, sent);
         nack.CachePacket("u1", 7, A);
         Thread.Sleep(2100);
-        nack.HandleNackRequest("u1", new List<ushort> { 7 });
-        Assert.Equal(0, sent);
+        nack.HandleNackRequest("u1", new List<ushort> { 5, 7 });
+        Assert.Equal(1, sent);
         Assert.Equal(0, nack.CacheSize);
     }
 

@@ -95,6 +95,8 @@ public class SafetyTests
         Assert.Equal(0, buffer.BufferedPacketCount);
         Assert.False(wifi.IsWiFiMode);
         Assert.True(manager.IsRollbackActive);
+        monitor.UpdateStats(0, 0, 0);
+        Assert.False(manager.IsDelayBufferEnabled);
     }
 
     [Fact]

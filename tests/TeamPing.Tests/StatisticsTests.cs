@@ -134,6 +134,6 @@ public class StatisticsTests
         Assert.Equal(7, r.Pairs);
         Assert.Equal(7, r.Before.N);
         Assert.Equal(7, r.After.N);
-        Assert.Equal(23, r.After.MedianMs);
+        Assert.Equal(25, r.After.MedianMs);
     }
 }

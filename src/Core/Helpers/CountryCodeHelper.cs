@@ -158,10 +158,10 @@ public static class CountryCodeHelper
         ["se"] = "sv",
         ["fi"] = "sv",
         ["ax"] = "sv",
-        ["ai"] = "sv",
 
         // English
         ["us"] = "en",
+        ["ai"] = "en",
         ["an"] = "en",
         ["an"] = "en",
         ["an"] = "en",
@@ -185,7 +185,6 @@ public static class CountryCodeHelper
         ["ws"] = "en",
         ["to"] = "en",
         ["ki"] = "en",
-        ["cy"] = "en",
         ["su"] = "en",
         ["pr"] = "en",
         ["pw"] = "en",
@@ -211,7 +210,6 @@ public static class CountryCodeHelper
 
         // Turkish
         ["tr"] = "tr",
-        ["cy"] = "tr",
 
         // Vietnamese
         ["vn"] = "vi",
@@ -284,7 +282,7 @@ public static class CountryCodeHelper
         ["ge"] = "ka",
 
         // Armenian
-        ["am"] = "ka",
+        ["am"] = "hy",
 
         // Malay
         ["my"] = "ms",
@@ -295,34 +293,14 @@ public static class CountryCodeHelper
         // Nepalese
         ["np"] = "ne",
 
-        // Punjabi
-        ["in"] = "pb",
-
-        // Gujarati
-        ["in"] = "gu",
-
-        // Marathi
-        ["in"] = "mr",
-
-        // Malayalam
-        ["in"] = "ml",
-
         // Bengali
         ["bd"] = "bn",
-        ["in"] = "bn",
 
         // Sinhala
         ["lk"] = "si",
 
         // Tamil
-        ["in"] = "ta",
         ["lk"] = "ta",
-
-        // Javanese
-        ["id"] = "jv",
-
-        // Welsh
-        ["gb"] = "cy",
 
         // Swahili
         ["ke"] = "sw",
@@ -358,7 +336,7 @@ public static class CountryCodeHelper
             SupportedLanguageCodes.Contains(mappedLanguageCode))
         {
             // The map is built with indexer assignments, so a repeated key keeps only its last
-            // value. For example, "in" resolves to "ta" and "ca" resolves to "en". A mapped value
+            // value. For example, "lk" resolves to "ta" and "ca" resolves to "en". A mapped value
             // is used only if it is in SupportedLanguageCodes. "np" maps to "ne", which is not
             // supported, so it falls through.
             return mappedLanguageCode;

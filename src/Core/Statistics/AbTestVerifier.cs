@@ -111,16 +111,14 @@ public static class AbTestVerifier
             // Baseline and optimized are sampled back to back in each step, so both sides see the
             // same network conditions.
             var b = await baselineSample(cancellationToken).ConfigureAwait(false);
-            // Null, zero and negative samples are dropped, so either list can end up shorter than
-            // pairs.
-            if (b is { } bv && bv > 0) white.Add(bv);
             var a = await optimizedSample(cancellationToken).ConfigureAwait(false);
-            if (a is { } av && av > 0) after.Add(av);
+            // A step with a null, zero or negative sample on either side is dropped whole, so both
+            // lists keep each pair from one step and can end up shorter than pairs.
+            if (b is { } bv && bv > 0 && a is { } av && av > 0) { white.Add(bv); after.Add(av); }
             if (intervalMs > 0) await Task.Delay(intervalMs, cancellationToken).ConfigureAwait(false);
         }
 
-        // Both lists are cut to equal length so index pairing for Wilcoxon holds; after drops,
-        // pairs may no longer come from the same step.
+        // Both lists are cut to equal length so index pairing for Wilcoxon holds.
         int compareCount = Math.Min(white.Count, after.Count);
         return Analyze(
             white.GetRange(0, compareCount),

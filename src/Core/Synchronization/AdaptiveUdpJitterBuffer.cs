@@ -10,6 +10,7 @@ public sealed class AdaptiveUdpJitterBuffer : IDisposable
 {
     private readonly object _lock = new();
     private readonly LinkedList<BufferedPacket> _buffer = new();
+    private readonly Queue<DateTime> _recentArrivals = new();
     private readonly Timer _tick;
     private bool _disposed;
     
@@ -47,6 +48,11 @@ public sealed class AdaptiveUdpJitterBuffer : IDisposable
             if (_buffer.Count > _maxBuffer)
                 _buffer.RemoveFirst();
 
+            // Arrival times are kept apart from the queue, so emitted packets still count.
+            _recentArrivals.Enqueue(receivedAt);
+            if (_recentArrivals.Count > 12)
+                _recentArrivals.Dequeue();
+
             RecalcInterArrivalJitter();
             AdjustTarget();
         }
@@ -54,9 +60,9 @@ public sealed class AdaptiveUdpJitterBuffer : IDisposable
 
     private void RecalcInterArrivalJitter()
     {
-        // Uses only the last 12 arrivals, giving at most 11 gaps; with fewer than 3 packets the
+        // Uses only the last 12 arrivals, giving at most 11 gaps; with fewer than 3 arrivals the
         // previous jitter value is kept.
-        var recent = _buffer.TakeLast(12).ToArray();
+        var recent = _recentArrivals.ToArray();
         if (recent.Length < 3) return;
 
         var deltas = new List<double>();
@@ -64,7 +70,7 @@ public sealed class AdaptiveUdpJitterBuffer : IDisposable
         // Для inter-arrival jitter работаем по порядку прибытия пакетов
         for (int i = 1; i < recent.Length; i++)
         {
-            var delta = (recent[i].ReceivedAt - recent[i - 1].ReceivedAt).TotalMilliseconds;
+            var delta = (recent[i] - recent[i - 1]).TotalMilliseconds;
             deltas.Add(delta);
         }
         
@@ -139,6 +145,7 @@ public sealed class AdaptiveUdpJitterBuffer : IDisposable
             // Target drops back to the minimum, so after a clear playback resumes with the
             // shallowest prefill.
             _buffer.Clear();
+            _recentArrivals.Clear();
             _avgInterArrivalJitterMs = 0;
             _targetBuffer = _minBuffer;
         }

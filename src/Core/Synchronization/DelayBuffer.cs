@@ -47,6 +47,18 @@ public sealed class DelayBuffer : IDisposable
         _flushTimer = new Timer(FlushReadyPackets, null, _flushIntervalMs, _flushIntervalMs);
     }
 
+    /// <summary>
+    /// Whether buffering is on; SetEnabled(false) turns it off until SetEnabled(true).
+    /// </summary>
+    public bool IsEnabled
+    {
+        get
+        {
+            lock (_lock)
+                return _isEnabled;
+        }
+    }
+
     public void SetEnabled(bool enabled)
     {
         lock (_lock)

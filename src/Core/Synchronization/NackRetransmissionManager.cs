@@ -125,16 +125,16 @@ public class NackRetransmissionManager
             {
                 if (_retransmissionCache.TryGetValue(sequence, out var cached))
                 {
-                    // An entry with an empty target serves any requester; a wrong-target or
-                    // expired entry is removed, so a later NACK from its own target misses it.
+                    // An entry with an empty target serves any requester; a wrong-target entry is
+                    // kept for its own target, and only an expired entry is removed.
                     if ((string.IsNullOrEmpty(cached.TargetUserId) || cached.TargetUserId == targetUserId)
                         && (now - cached.CachedAt) <= _cacheTimeout)
                     {
                         RetransmissionRequested?.Invoke(targetUserId, sequence, cached.Data);
                     }
-                    else
+                    else if ((now - cached.CachedAt) > _cacheTimeout)
                     {
-                        // Expired or wrong target - remove from cache
+                        // Expired - remove from cache
                         _retransmissionCache.Remove(sequence);
                     }
                 }

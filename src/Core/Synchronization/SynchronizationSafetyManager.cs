@@ -141,9 +141,9 @@ namespace TeamPing.Core.Synchronization
         {
             get
             {
-                // Derived from the monitor, not from the buffer's actual state, so it can read
-                // true while the buffer stays disabled awaiting the recovery timer.
-                return !IsRollbackActive;
+                // The buffer's own state, so it reads false until the recovery timer re-enables it,
+                // even when the monitor already reports healthy.
+                return _delayBuffer.IsEnabled;
             }
         }
 
